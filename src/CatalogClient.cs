@@ -59,9 +59,10 @@ namespace HzTools
                     EnsureSuccess(response);
                     string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     var serializer = new JavaScriptSerializer();
-                    session = serializer.Deserialize<AccountSession>(text);
+                    AccountSession answer = serializer.Deserialize<AccountSession>(text);
                     // A response without a token is treated as a failed sign-in.
-                    if (session == null || string.IsNullOrEmpty(session.Token)) { throw new IOException("O serviço devolveu uma sessão inválida."); }
+                    if (answer == null || string.IsNullOrEmpty(answer.Token)) { throw new IOException("O serviço devolveu uma sessão inválida."); }
+                    session = answer;
                     return session;
                 }
             }

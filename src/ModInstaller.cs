@@ -17,7 +17,7 @@ namespace HzTools {
         public string Root { get; private set; }
 
         public ModInstaller(CatalogClient catalog, string root) {
-            this.catalog = catalog; Root = Path.GetFullPath(root);
+            this.catalog = catalog; Root = Path.GetFullPath(Path.Combine(root, "."));
         }
         public string ModFolder(ModRelease release) {
             return Path.Combine(Root, "@" + release.Id);
@@ -226,8 +226,8 @@ namespace HzTools {
             }
         }
         void DeleteTree(string path) {
-            // Only direct children of Root may be deleted. Root was made absolute in the
-            // constructor.
+            // Only direct children of Root may be deleted. Root was made absolute, without a
+            // trailing separator, in the constructor.
             if (!(string.Equals((Path.GetDirectoryName(Path.GetFullPath(path))), Root, StringComparison.OrdinalIgnoreCase))) {
                 throw new IOException("A pasta temporária está fora das instalações do OBLERO Tools.");
             }
