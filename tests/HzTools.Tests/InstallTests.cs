@@ -46,21 +46,16 @@ namespace HzTools.Tests
         {
             // Ids are unique ignoring case; the hash is checked before its first 12 characters
             // name the package; the size is at most 128 MiB.
-            var entry = new Dictionary<string, object> { { "Id", "HZ_Bar" }, { "Name", "Bar" }, { "Version", "1.2" }, { "Sha256", new string('a', 64) }, { "Size", 10L } };
-            Func<string> json = () =>
-            {
-                string sha = (string)entry["Sha256"];
-                if (!entry.ContainsKey("Package")) { entry["Package"] = entry["Id"] + "-" + entry["Version"] + "-" + sha.Substring(0, Math.Min(12, sha.Length)) + ".zip"; }
-                string text = new JavaScriptSerializer().Serialize(new { Mods = new object[] { Publish("1.0", Mod), entry } });
-                entry.Remove("Package");
-                return text;
-            };
+            var entry = new Dictionary<string, object> { { "Id", "HZ_Bar" }, { "Name", "Bar" }, { "Version", "1.2" }, { "Sha256", new string('a', 64) }, { "Package", "HZ_Bar-1.2-aaaaaaaaaaaa.zip" }, { "Size", 10L } };
+            var mods = new object[] { Publish("1.0", Mod), entry };
             using (var catalog = new CatalogClient(App))
             {
-                WriteCatalog(json());
+                WriteCatalog(new JavaScriptSerializer().Serialize(new { Mods = mods }));
                 Assert.Equal(2, (await catalog.ReadModsAsync()).Count);
                 entry[field] = value;
-                WriteCatalog(json());
+                string sha = (string)entry["Sha256"];
+                if (field != "Package") { entry["Package"] = entry["Id"] + "-" + entry["Version"] + "-" + sha.Substring(0, Math.Min(12, sha.Length)) + ".zip"; }
+                WriteCatalog(new JavaScriptSerializer().Serialize(new { Mods = mods }));
                 Assert.Equal("O catálogo contém um pacote inválido.", (await Assert.ThrowsAsync<IOException>(catalog.ReadModsAsync)).Message);
                 WriteCatalog("{}");
                 Assert.Equal("O catálogo de mods está incompleto.", (await Assert.ThrowsAsync<IOException>(catalog.ReadModsAsync)).Message);
