@@ -59,7 +59,7 @@ namespace HzTools.Tests
             return Path.Combine(App, "catalog", "packages", release.Package);
         }
 
-        internal static string CatalogJson(params ModRelease[] mods)
+        internal static string CatalogJson(params object[] mods)
         {
             return new JavaScriptSerializer().Serialize(new { Mods = mods });
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace HzTools.Tests
@@ -50,12 +49,12 @@ namespace HzTools.Tests
             var mods = new object[] { Publish("1.0", Mod), entry };
             using (var catalog = new CatalogClient(App))
             {
-                WriteCatalog(new JavaScriptSerializer().Serialize(new { Mods = mods }));
+                WriteCatalog(CatalogJson(mods));
                 Assert.Equal(2, (await catalog.ReadModsAsync()).Count);
                 entry[field] = value;
                 string sha = (string)entry["Sha256"];
                 if (field != "Package") { entry["Package"] = entry["Id"] + "-" + entry["Version"] + "-" + sha.Substring(0, Math.Min(12, sha.Length)) + ".zip"; }
-                WriteCatalog(new JavaScriptSerializer().Serialize(new { Mods = mods }));
+                WriteCatalog(CatalogJson(mods));
                 Assert.Equal("O catálogo contém um pacote inválido.", (await Assert.ThrowsAsync<IOException>(catalog.ReadModsAsync)).Message);
                 WriteCatalog("{}");
                 Assert.Equal("O catálogo de mods está incompleto.", (await Assert.ThrowsAsync<IOException>(catalog.ReadModsAsync)).Message);
