@@ -34,7 +34,7 @@ namespace HzTools
             Uri uri;
             // Only HTTPS is accepted, or plain HTTP to a loopback host. User info, query and
             // fragment are rejected because request paths are later resolved against this base.
-            if (parsed == null || !Uri.TryCreate(parsed.ServerUrl, UriKind.Absolute, out uri) || ((uri.Scheme != "https" && !(uri.Scheme == "http" && uri.IsLoopback)) || uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0))
+            if (parsed == null || !Uri.TryCreate(parsed.ServerUrl, UriKind.Absolute, out uri) || (uri.Scheme != "https" && !(uri.Scheme == "http" && uri.IsLoopback)) || uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0)
             {
                 throw new IOException("Configure um endereço HTTPS válido em hztools.json.");
             }

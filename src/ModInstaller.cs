@@ -31,12 +31,12 @@ namespace HzTools {
         public InstalledRelease ReadInstalled(ModRelease release) {
             string destination = ModFolder(release);
             try {
-                if (!Directory.Exists(destination) || !File.Exists((Path.Combine(destination, Receipt)))) {
+                if (!Directory.Exists(destination) || !File.Exists(Path.Combine(destination, Receipt))) {
                     return null;
                 }
                 InstalledRelease receipt = ReadReceipt(destination, release.Id);
                 string addons = Path.Combine(destination, "Addons");
-                if (!(File.Exists((Path.Combine(destination, "mod.cpp")))) || !(Directory.Exists(addons))) {
+                if (!File.Exists(Path.Combine(destination, "mod.cpp")) || !Directory.Exists(addons)) {
                     return null;
                 }
                 RejectLink(addons);
@@ -85,7 +85,7 @@ namespace HzTools {
                     ExtractMod(zip, extracted, release.Id);
                     InstalledRelease receipt = new InstalledRelease { Id = release.Id, Version = release.Version, Sha256 = release.Sha256 };
                     // Written before the move, so the destination never appears without a receipt.
-                    File.WriteAllText((Path.Combine(extracted, Receipt)), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(receipt));
+                    File.WriteAllText(Path.Combine(extracted, Receipt), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(receipt));
                     ReplaceMod(extracted, destination, backup, release.Id);
                 }
                 finally
@@ -138,7 +138,7 @@ namespace HzTools {
             RejectLink(path);
             InstalledRelease receipt = CatalogClient.ReadJson<InstalledRelease>(path);
             // \z, unlike $, also rejects a trailing newline after the 64 characters.
-            if ((receipt == null) || (((receipt.Id != id) || (string.IsNullOrEmpty(receipt.Version))) || (!(Regex.IsMatch((receipt.Sha256 ?? ""), "\\A[0-9a-f]{64}\\z"))))) {
+            if (receipt == null || receipt.Id != id || string.IsNullOrEmpty(receipt.Version) || !Regex.IsMatch(receipt.Sha256 ?? "", "\\A[0-9a-f]{64}\\z")) {
                 throw new IOException("O registro local deste mod está inválido.");
             }
             return receipt;
@@ -173,7 +173,7 @@ namespace HzTools {
                     string relative = raw.Substring(folder.Length);
                     // Only these directory entries are skipped. Any other directory entry fails
                     // the name patterns below.
-                    if ((relative == "") || (relative.Equals("Addons/", StringComparison.OrdinalIgnoreCase)) || relative.Equals("Keys/", StringComparison.OrdinalIgnoreCase)) {
+                    if (relative == "" || relative.Equals("Addons/", StringComparison.OrdinalIgnoreCase) || relative.Equals("Keys/", StringComparison.OrdinalIgnoreCase)) {
                         continue;
                     }
                     // The patterns allow no further slash, so every file lands at most one folder
@@ -188,7 +188,7 @@ namespace HzTools {
                     }
                     // Subtracting avoids overflowing the sum. The cap is 128 MiB: with 100 MiB
                     // already counted, a 40 MiB entry exceeds the remaining 28 MiB.
-                    if (item.Length > (134217728 - expanded)) {
+                    if (item.Length > 134217728 - expanded) {
                         throw new IOException("O pacote descompactado excede o limite permitido.");
                     }
                     expanded += item.Length;
@@ -212,10 +212,10 @@ namespace HzTools {
                         }
                     }
                     // A .bisign alone does not count as a PBO.
-                    pbo |= isPbo && (relative.EndsWith(".pbo", StringComparison.OrdinalIgnoreCase));
+                    pbo |= isPbo && relative.EndsWith(".pbo", StringComparison.OrdinalIgnoreCase);
                 }
             }
-            if (!pbo || !(File.Exists((Path.Combine(target, "mod.cpp"))))) {
+            if (!pbo || !File.Exists(Path.Combine(target, "mod.cpp"))) {
                 throw new IOException("O ZIP precisa conter mod.cpp e pelo menos um PBO.");
             }
         }
@@ -228,7 +228,7 @@ namespace HzTools {
         void DeleteTree(string path) {
             // Only direct children of Root may be deleted. Root was made absolute, without a
             // trailing separator, in the constructor.
-            if (!(string.Equals((Path.GetDirectoryName(Path.GetFullPath(path))), Root, StringComparison.OrdinalIgnoreCase))) {
+            if (!string.Equals(Path.GetDirectoryName(Path.GetFullPath(path)), Root, StringComparison.OrdinalIgnoreCase)) {
                 throw new IOException("A pasta temporária está fora das instalações do OBLERO Tools.");
             }
             // The whole tree is checked first so the recursive delete meets no redirected entry.
