@@ -58,8 +58,7 @@ namespace HzTools
                 {
                     EnsureSuccess(response);
                     string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    var serializer = new JavaScriptSerializer();
-                    AccountSession answer = serializer.Deserialize<AccountSession>(text);
+                    AccountSession answer = new JavaScriptSerializer().Deserialize<AccountSession>(text);
                     // A response without a token is treated as a failed sign-in.
                     if (answer == null || string.IsNullOrEmpty(answer.Token)) { throw new IOException("O serviço devolveu uma sessão inválida."); }
                     session = answer;
