@@ -188,7 +188,7 @@ namespace HzTools {
                     }
                     // Subtracting avoids overflowing the sum. The cap is 128 MiB: with 100 MiB
                     // already counted, a 40 MiB entry exceeds the remaining 28 MiB.
-                    if (item.Length > 134217728 - expanded) {
+                    if (item.Length > CatalogClient.MaxPackageSize - expanded) {
                         throw new IOException("O pacote descompactado excede o limite permitido.");
                     }
                     expanded += item.Length;
