@@ -157,7 +157,7 @@ namespace HzTools {
         }
         static void ExtractMod(string file, string target, string id) {
             Directory.CreateDirectory(target);
-            string folder = "@" + id + "/"; bool pbo = false;
+            string folder = "@" + id + "/"; bool hasPbo = false;
             long expanded = 0;
             HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (ZipArchive zip = ZipFile.OpenRead(file)) {
@@ -178,12 +178,12 @@ namespace HzTools {
                     }
                     // The patterns allow no further slash, so every file lands at most one folder
                     // deep under target.
-                    bool isPbo = Regex.IsMatch(relative, "\\AAddons/[A-Za-z0-9_.-]+\\.(pbo|bisign)\\z", RegexOptions.IgnoreCase);
+                    bool isAddon = Regex.IsMatch(relative, "\\AAddons/[A-Za-z0-9_.-]+\\.(pbo|bisign)\\z", RegexOptions.IgnoreCase);
                     bool isKey = Regex.IsMatch(relative, "\\AKeys/[A-Za-z0-9_.-]+\\.bikey\\z", RegexOptions.IgnoreCase);
                     bool metadata = new string[] { "mod.cpp", "meta.cpp", "mod.paa" }.Contains(relative, StringComparer.OrdinalIgnoreCase);
                     // The set ignores case, matching a case-insensitive file system. CreateNew
                     // would also fail on a repeat.
-                    if ((!isPbo && !isKey && !metadata) || !names.Add(relative)) {
+                    if ((!isAddon && !isKey && !metadata) || !names.Add(relative)) {
                         throw new IOException("O ZIP contém um caminho inesperado ou duplicado.");
                     }
                     // Subtracting avoids overflowing the sum. The cap is 128 MiB: with 100 MiB
@@ -212,10 +212,10 @@ namespace HzTools {
                         }
                     }
                     // A .bisign alone does not count as a PBO.
-                    pbo |= isPbo && relative.EndsWith(".pbo", StringComparison.OrdinalIgnoreCase);
+                    hasPbo |= isAddon && relative.EndsWith(".pbo", StringComparison.OrdinalIgnoreCase);
                 }
             }
-            if (!pbo || !File.Exists(Path.Combine(target, "mod.cpp"))) {
+            if (!hasPbo || !File.Exists(Path.Combine(target, "mod.cpp"))) {
                 throw new IOException("O ZIP precisa conter mod.cpp e pelo menos um PBO.");
             }
         }
