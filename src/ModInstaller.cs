@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace HzTools {
     internal sealed class ModInstaller {
@@ -85,7 +86,7 @@ namespace HzTools {
                     ExtractMod(zip, extracted, release.Id);
                     InstalledRelease receipt = new InstalledRelease { Id = release.Id, Version = release.Version, Sha256 = release.Sha256 };
                     // Written before the move, so the destination never appears without a receipt.
-                    File.WriteAllText(Path.Combine(extracted, Receipt), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(receipt));
+                    File.WriteAllText(Path.Combine(extracted, Receipt), new JavaScriptSerializer().Serialize(receipt));
                     ReplaceMod(extracted, destination, backup, release.Id);
                 }
                 finally
